@@ -49,7 +49,7 @@ server.middleware.unshift(async (ctx, next) => {
       .map(s => s.trim()).filter(s => s && s !== 'aws-chunked').join(',');
     if (codificacao) headers['content-encoding'] = codificacao;
     else delete headers['content-encoding'];
-    ctx.req = Object.assign(Readable.from([dados]), { headers });
+    ctx.req = Readable.from([dados]);
   }
   return next();
 });
