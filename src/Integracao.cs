@@ -26,7 +26,7 @@ namespace IntegracaoAmazon
         {
             // Uploads use their own credential pair. Signing, reading and deleting use chave1 and
             // chave2.
-            TransferUtility fileTransferUtility = new TransferUtility(new AmazonS3Client("<AWS_UPLOAD_ACCESS_KEY_ID>", "<AWS_UPLOAD_SECRET_ACCESS_KEY>", RegionEndpoint.USWest2));
+            TransferUtility fileTransferUtility = new TransferUtility("<AWS_UPLOAD_ACCESS_KEY_ID>", "<AWS_UPLOAD_SECRET_ACCESS_KEY>", RegionEndpoint.USWest2);
 
             return fileTransferUtility;
         }
@@ -82,8 +82,10 @@ namespace IntegracaoAmazon
                 // A fresh GUID per call means each upload gets a distinct key, so uploads do not
                 // replace each other.
                 string key = Guid.NewGuid().ToString();
-                TransferUtility fileTransferUtility = ConfigurarAcesso();
-                fileTransferUtility.Upload(filePath, existingBucketName, key);
+                using (TransferUtility fileTransferUtility = ConfigurarAcesso())
+                {
+                    fileTransferUtility.Upload(filePath, existingBucketName, key);
+                }
 
                 ObjetoCriado objetoCriado = new ObjetoCriado();
                 // Only backslashes separate folders here. A path with none becomes the whole name.
@@ -108,8 +110,10 @@ namespace IntegracaoAmazon
             try
             {
                 string key = Guid.NewGuid().ToString();
-                TransferUtility fileTransferUtility = ConfigurarAcesso();
-                fileTransferUtility.Upload(fileStream, existingBucketName, key);
+                using (TransferUtility fileTransferUtility = ConfigurarAcesso())
+                {
+                    fileTransferUtility.Upload(fileStream, existingBucketName, key);
+                }
 
                 ObjetoCriado objetoCriado = new ObjetoCriado();
                 // A stream carries no file name here, so Arquivo is empty.
