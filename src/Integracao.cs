@@ -186,6 +186,7 @@ namespace IntegracaoAmazon
                 catch (AmazonS3Exception e)
                 {
                     Console.WriteLine(e.Message, e.InnerException);
+                    throw;
                 }
             }
         }

@@ -9,6 +9,7 @@ const { spawn } = require('child_process');
 const { Readable } = require('stream');
 const S3rver = require('s3rver');
 const { DUMMY_ACCOUNT } = require('s3rver/lib/models/account');
+const S3Error = require('s3rver/lib/models/error');
 
 // The key pairs that src/Integracao.cs signs with, as they stand there.
 DUMMY_ACCOUNT.createKeyPair('<AWS_ACCESS_KEY_ID>', '<AWS_SECRET_ACCESS_KEY>');
@@ -39,6 +40,9 @@ function dadosDosChunks(corpo) {
 }
 
 server.middleware.unshift(async (ctx, next) => {
+  // S3 refuses keys over 1024 bytes; s3rver would fail on the file name with a retried 500.
+  const chave = decodeURIComponent(ctx.path.split('/').slice(2).join('/'));
+  if (Buffer.byteLength(chave) > 1024) throw new S3Error('KeyTooLongError', 'Your key is too long');
   const headers = ctx.req.headers;
   if (String(headers['x-amz-content-sha256']).startsWith('STREAMING-')) {
     const pedacos = [];

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using Amazon.S3;
 using IntegracaoAmazon;
 using Xunit;
 
@@ -80,6 +81,8 @@ namespace IntegracaoAmazon.Tests
             Integracao.removerArquivo(chave);
 
             Assert.Throws<Exception>(() => Integracao.getArquivo(chave));
+            // A key longer than S3's 1024 bytes is refused, and the refusal reaches the caller.
+            Assert.Throws<AmazonS3Exception>(() => Integracao.removerArquivo(new string('a', 1025)));
         }
     }
 }
