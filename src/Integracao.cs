@@ -19,21 +19,21 @@ namespace IntegracaoAmazon
             Env != "PRD" ?
                 "imgexemplohom" :
                 "imgexemplo";
-        private static string chave1 = "<AWS_ACCESS_KEY_ID>";
-        private static string chave2 = "<AWS_SECRET_ACCESS_KEY>";
+        private static string chaveAcesso = "<AWS_ACCESS_KEY_ID>";
+        private static string chaveSecreta = "<AWS_SECRET_ACCESS_KEY>";
 
         private static TransferUtility ConfigurarAcesso()
         {
-            // Uploads use their own credential pair. Signing, reading and deleting use chave1 and
-            // chave2.
+            // Uploads use their own credential pair. Signing, reading and deleting use chaveAcesso
+            // and chaveSecreta.
             TransferUtility fileTransferUtility = new TransferUtility("<AWS_UPLOAD_ACCESS_KEY_ID>", "<AWS_UPLOAD_SECRET_ACCESS_KEY>", RegionEndpoint.USWest2);
 
             return fileTransferUtility;
         }
 
         /// <summary>
-        /// The signed link carries the permissions of chave1 and chave2 and has a fixed far-off
-        /// expiry. On an S3 error it returns an empty string.
+        /// The signed link carries the permissions of chaveAcesso and chaveSecreta and has a fixed
+        /// far-off expiry. On an S3 error it returns an empty string.
         /// </summary>
         private static string GerarURLPublica(string key)
         {
@@ -46,7 +46,7 @@ namespace IntegracaoAmazon
             };
             try
             {
-                using (var client = new AmazonS3Client(chave1, chave2, RegionEndpoint.USWest2))
+                using (var client = new AmazonS3Client(chaveAcesso, chaveSecreta, RegionEndpoint.USWest2))
                 {
                     url = client.GetPreSignedURL(request);
                 }
@@ -140,7 +140,7 @@ namespace IntegracaoAmazon
                 // after the response is disposed.
                 var image = new System.IO.MemoryStream();
                 Stream responseStream = null;
-                using (var client = new AmazonS3Client(chave1, chave2, RegionEndpoint.USWest2))
+                using (var client = new AmazonS3Client(chaveAcesso, chaveSecreta, RegionEndpoint.USWest2))
                 {
                     Amazon.S3.Model.GetObjectRequest request = new GetObjectRequest
                     {
@@ -172,7 +172,7 @@ namespace IntegracaoAmazon
         public static void removerArquivo(string chave)
         {
             string bucketName = existingBucketName;
-            using (var client = new AmazonS3Client(chave1, chave2, RegionEndpoint.USWest2))
+            using (var client = new AmazonS3Client(chaveAcesso, chaveSecreta, RegionEndpoint.USWest2))
             {
                 Amazon.S3.Model.DeleteObjectRequest request = new Amazon.S3.Model.DeleteObjectRequest
                 {
