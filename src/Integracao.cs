@@ -26,9 +26,7 @@ namespace IntegracaoAmazon
         {
             // Uploads use their own credential pair. Signing, reading and deleting use chaveAcesso
             // and chaveSecreta.
-            TransferUtility fileTransferUtility = new TransferUtility("<AWS_UPLOAD_ACCESS_KEY_ID>", "<AWS_UPLOAD_SECRET_ACCESS_KEY>", RegionEndpoint.USWest2);
-
-            return fileTransferUtility;
+            return new TransferUtility("<AWS_UPLOAD_ACCESS_KEY_ID>", "<AWS_UPLOAD_SECRET_ACCESS_KEY>", RegionEndpoint.USWest2);
         }
 
         /// <summary>
@@ -139,7 +137,6 @@ namespace IntegracaoAmazon
                 // The whole object is copied into memory so the returned stream stays readable
                 // after the response is disposed.
                 var image = new System.IO.MemoryStream();
-                Stream responseStream = null;
                 using (var client = new AmazonS3Client(chaveAcesso, chaveSecreta, RegionEndpoint.USWest2))
                 {
                     Amazon.S3.Model.GetObjectRequest request = new GetObjectRequest
@@ -149,12 +146,9 @@ namespace IntegracaoAmazon
                     };
                     using (Amazon.S3.Model.GetObjectResponse response = client.GetObject(request))
                     {
-                        using (responseStream = response.ResponseStream)
+                        using (Stream responseStream = response.ResponseStream)
                         {
-                            using (StreamReader reader = new StreamReader(responseStream))
-                            {
-                                responseStream.CopyTo(image);
-                            }
+                            responseStream.CopyTo(image);
                         }
                     }
                 }
@@ -171,12 +165,11 @@ namespace IntegracaoAmazon
 
         public static void removerArquivo(string chave)
         {
-            string bucketName = existingBucketName;
             using (var client = new AmazonS3Client(chaveAcesso, chaveSecreta, RegionEndpoint.USWest2))
             {
                 Amazon.S3.Model.DeleteObjectRequest request = new Amazon.S3.Model.DeleteObjectRequest
                 {
-                    BucketName = bucketName,
+                    BucketName = existingBucketName,
                     Key = chave
                 };
                 try
